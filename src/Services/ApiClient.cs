@@ -296,14 +296,14 @@ public class ApiClient : IDisposable
                 // Deserialised without case-insensitive options, so property names must match the
                 // casing of those types.
                 var apiErr = JsonSerializer.Deserialize<ApiErrorResponse>(content);
-                if (apiErr?.Message != null) return apiErr.Message;
+                if (!string.IsNullOrEmpty(apiErr?.Message)) return apiErr.Message;
             }
             catch { }
 
             try
             {
                 var valErr = JsonSerializer.Deserialize<ValidationErrorResponse>(content);
-                if (valErr?.Title != null) return valErr.Title;
+                if (!string.IsNullOrEmpty(valErr?.Title)) return valErr.Title;
             }
             catch { }
 

@@ -18,13 +18,4 @@ namespace DokuSuche.Services
         VorlageAufsteigend,
         VorlageAbsteigend
     }
-    public enum SuchKriteriumTyp
-    {
-        MussEnthalten,       // UND — muss im Inhalt vorkommen
-        DarfNichtEnthalten,  // UND NICHT — darf nicht im Inhalt vorkommen
-        /// <summary>
-        /// Unlike the other two, this one checks the folder path instead of the content.
-        /// </summary>
-        PfadFilter           // UND PFAD — muss im Ordnerpfad vorkommen
-    }
 }

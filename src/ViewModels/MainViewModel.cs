@@ -312,6 +312,7 @@ namespace DokuSuche.ViewModels
                     await _scanner.ScanneVerzeichnisAsync(verzeichnis, MitUnterverzeichnissen));
 
                 StatusMeldung = $"Scan abgeschlossen: {ergebnis.NeuHinzugefuegt} neu, {ergebnis.Aktualisiert} aktualisiert, {ergebnis.Uebersprungen} unverändert, {ergebnis.GeloeschtAusIndex} gelöscht";
+                await _db.VerzeichnisSpeichernAsync(verzeichnis, MitUnterverzeichnissen);
                 await LadeStatistikAsync();
             }
             catch (Exception ex)
@@ -540,6 +541,21 @@ namespace DokuSuche.ViewModels
             {
                 await _db.KeywordsSpeichernAsync(AusgewaehltesDokument.Id, AusgewaehltesDokument.Keywords);
                 StatusMeldung = "Keywords gespeichert";
+            }
+            catch (Exception ex)
+            {
+                StatusMeldung = "Fehler beim Speichern: " + ex.Message;
+            }
+        }
+
+        [RelayCommand]
+        private async Task VorlageterminSpeichernAsync()
+        {
+            if (AusgewaehltesDokument == null) return;
+            try
+            {
+                await _db.VorlageterminSpeichernAsync(AusgewaehltesDokument.Id, AusgewaehltesDokument.Vorlagetermin);
+                StatusMeldung = "Vorlagetermin gespeichert";
             }
             catch (Exception ex)
             {

@@ -1,5 +1,6 @@
 using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
+using DokuSuche.Helpers;
 using DokuSuche.Services;
 using System.ComponentModel.DataAnnotations;
 using System.Threading.Tasks;

@@ -4,6 +4,7 @@ using System.Linq;
 using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Input;
+using DokuSuche.Helpers;
 using DokuSuche.Services;
 using DokuSuche.ViewModels;
 
@@ -162,6 +163,8 @@ namespace DokuSuche.Views
             if (!_viewModel.LoginErfolgreich && DialogResult != false)
                 DialogResult = false;
         }
+
+        private void OfflineButton_Click(object sender, RoutedEventArgs e) => DialogResult = false;
 
         private void RegistrierenButton_Click(object sender, RoutedEventArgs e)
         {
