@@ -109,9 +109,9 @@ namespace DokuSuche.Views
             if (html == null) return;
             try
             {
+                VorschauWeb.Visibility = Visibility.Visible;
                 await VorschauWeb.EnsureCoreWebView2Async();
                 VorschauWeb.NavigateToString(html);
-                VorschauWeb.Visibility = Visibility.Visible;
             }
             catch (Exception ex)
             {
