@@ -120,7 +120,7 @@ internal sealed class Umgebung : IDisposable
         return pfad;
     }
 
-    /// <summary>Texte als Shared Strings, Zahlen als Wert; Zeile 2 lässt Spalte B leer.</summary>
+    /// <summary>Kopf als Shared Strings, "Meier" als Inline-String, Zahlen als Wert; Zeile 2 lässt Spalte B leer.</summary>
     public string Xlsx(string relativ)
     {
         var pfad = Pfad(relativ);
@@ -128,13 +128,13 @@ internal sealed class Umgebung : IDisposable
         var mappe = doc.AddWorkbookPart();
         mappe.Workbook = new X.Workbook();
         mappe.AddNewPart<SharedStringTablePart>().SharedStringTable = new X.SharedStringTable(
-            new X.SharedStringItem(new X.Text("Kunde")), new X.SharedStringItem(new X.Text("Betrag")),
-            new X.SharedStringItem(new X.Text("Meier")));
+            new X.SharedStringItem(new X.Text("Kunde")), new X.SharedStringItem(new X.Text("Betrag")));
         var blatt = mappe.AddNewPart<WorksheetPart>();
         X.Cell Text(string referenz, int index) => new(new X.CellValue(index)) { CellReference = referenz, DataType = X.CellValues.SharedString };
         blatt.Worksheet = new X.Worksheet(new X.SheetData(
             new X.Row(Text("A1", 0), Text("B1", 1)),
-            new X.Row(Text("A2", 2), new X.Cell(new X.CellValue(12)) { CellReference = "C2" })));
+            new X.Row(new X.Cell(new X.InlineString(new X.Text("Meier"))) { CellReference = "A2", DataType = X.CellValues.InlineString },
+                new X.Cell(new X.CellValue(12)) { CellReference = "C2" })));
         mappe.Workbook.AppendChild(new X.Sheets(new X.Sheet { Id = mappe.GetIdOfPart(blatt), SheetId = 1, Name = "Umsatz" }));
         return pfad;
     }

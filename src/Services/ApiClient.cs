@@ -127,7 +127,8 @@ public class ApiClient : IDisposable
             _tokenManager.UpdateAccessToken(loginResponse.AccessToken, loginResponse.ExpiresIn);
             return true;
         }
-        catch
+        // A connection error or a cancellation reaches the caller as it is.
+        catch (Exception ex) when (ex is not HttpRequestException and not OperationCanceledException)
         {
             return false;
         }

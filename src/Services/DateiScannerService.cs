@@ -43,9 +43,14 @@ namespace DokuSuche.Services
                 return ergebnis;
             }
 
-            var suchoption = mitUnterverzeichnissen
-                ? SearchOption.AllDirectories
-                : SearchOption.TopDirectoryOnly;
+            // Unreadable subfolders are skipped instead of ending the whole scan; hidden and
+            // system files are still included, as with a plain SearchOption.
+            var suchoption = new EnumerationOptions
+            {
+                RecurseSubdirectories = mitUnterverzeichnissen,
+                IgnoreInaccessible = true,
+                AttributesToSkip = 0
+            };
 
             // Alle Dateien mit unterstützten Erweiterungen sammeln
             var dateien = Directory.EnumerateFiles(verzeichnis, "*.*", suchoption)

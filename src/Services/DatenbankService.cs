@@ -166,6 +166,8 @@ public class DatenbankService
     public async Task<int> DokumentSpeichernAsync(Dokument dok)
     {
         using var conn = CreateConnection();
+        // Opened once, so Dapper does not close it between the calls below.
+        conn.Open();
         var existingId = await conn.ExecuteScalarAsync<int?>(
             "SELECT Id FROM DokumentArchiv WHERE Dateipfad = @Dateipfad", new { dok.Dateipfad });
 
@@ -199,8 +201,8 @@ public class DatenbankService
             VALUES (@Dateipfad, @Dateiname, @Ordnerpfad, @PfadSuchtext, @DateiGroesse, @DateiErstelltAm, @DateiGeaendertAm, @DateiHash)",
             dok);
 
-        // last_insert_rowid() is per connection, so it must run on the same connection as the
-        // INSERT, as it does here.
+        // last_insert_rowid() is per connection, so it must run on the same open connection as
+        // the INSERT, as it does here.
         return await conn.ExecuteScalarAsync<int>("SELECT last_insert_rowid()");
     }
 

@@ -41,7 +41,7 @@ public class GoogleCalendarService
     {
         try
         {
-            var service = await ErstelleCalendarServiceAsync();
+            using var service = await ErstelleCalendarServiceAsync();
 
             // The appointment always lasts one hour and is pinned to Europe/Berlin regardless of
             // the machine's time zone, e.g. StartZeit 14:00 gives 14:00–15:00 Berlin time.

@@ -354,14 +354,14 @@ public class OcrService
     }
 
     /// <summary>
-    /// Only shared-string cells are resolved; numbers, dates and inline strings return the stored
+    /// Shared-string and inline-string cells give their text; numbers and dates return the stored
     /// raw text, so a date appears as its serial number.
     /// </summary>
     private static string HoleXlsxZellwert(Cell zelle, string[] sharedStrings)
     {
         if (zelle.CellValue is null)
         {
-            return string.Empty;
+            return zelle.InlineString?.InnerText ?? string.Empty;
         }
 
         string value = zelle.CellValue.Text;

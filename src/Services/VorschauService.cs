@@ -455,7 +455,8 @@ namespace DokuSuche.Services
             DocumentFormat.OpenXml.Spreadsheet.Cell zelle,
             string[] sharedStrings)
         {
-            var wert = zelle.CellValue?.Text;
+            // Inline-string cells keep their text in <is> and have no cell value.
+            var wert = zelle.CellValue?.Text ?? zelle.InlineString?.InnerText;
             if (wert == null) return string.Empty;
 
             // Shared String → Index nachschlagen

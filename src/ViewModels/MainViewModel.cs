@@ -402,6 +402,7 @@ namespace DokuSuche.ViewModels
                 var ausstehend = await _db.HoleAusstehendeOcrDokumenteAsync(1000);
                 OcrGesamt = ausstehend.Count;
                 OcrVerarbeitet = 0;
+                var sitzungAbgelaufen = false;
 
                 foreach (var dok in ausstehend)
                 {
@@ -447,6 +448,7 @@ namespace DokuSuche.ViewModels
                                 StatusMeldung = "⚠️ OCR gestoppt – Sitzung abgelaufen, bitte neu anmelden";
                                 IstAngemeldet = false;
                                 GuthabenText = "Nicht angemeldet";
+                                sitzungAbgelaufen = true;
                                 _ocrCts?.Cancel();
                                 break;
                             }
@@ -462,11 +464,11 @@ namespace DokuSuche.ViewModels
                     FortschrittProzent = (double)OcrVerarbeitet / OcrGesamt * 100;
                 }
 
-                // Also reports "aborted" after a stop caused by an expired session, because that
-                // path cancels the token as well.
-                StatusMeldung = _ocrCts.Token.IsCancellationRequested
-                    ? $"OCR abgebrochen nach {OcrVerarbeitet} Dokumenten"
-                    : $"OCR abgeschlossen: {OcrVerarbeitet} Dokumente verarbeitet";
+                // After a stop caused by an expired session its re-login message stays.
+                if (!sitzungAbgelaufen)
+                    StatusMeldung = _ocrCts.Token.IsCancellationRequested
+                        ? $"OCR abgebrochen nach {OcrVerarbeitet} Dokumenten"
+                        : $"OCR abgeschlossen: {OcrVerarbeitet} Dokumente verarbeitet";
 
                 await LadeStatistikAsync();
             }
@@ -596,7 +598,8 @@ namespace DokuSuche.ViewModels
             }
             catch (Exception)
             {
-                // Silent fail
+                GuthabenText = "Fehler beim Laden";
+                VerfuegbareSeiten = 0;
             }
         }
 

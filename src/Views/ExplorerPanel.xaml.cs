@@ -8,6 +8,7 @@ using System.Windows.Controls;
 using System.Windows.Input;
 using System.Windows.Media;
 using System.Windows.Media.Imaging;
+using ComTypes = System.Runtime.InteropServices.ComTypes;
 
 namespace DokuSuche.Views;
 
@@ -251,8 +252,13 @@ public partial class ExplorerPanel : UserControl
     {
         if (string.IsNullOrEmpty(_aktuellerPfad)) return;
 
-        var paths = HoleDateipfadeAusDrop(e.Data);
-        if (paths.Count == 0) return;
+        // A failed read of virtual files is shown; the files read before it are still copied.
+        var paths = HoleDateipfadeAusDrop(e.Data, out var fehler);
+        if (paths.Count == 0)
+        {
+            if (fehler != null) StatusTextBlock.Text = $"Fehler: {fehler}";
+            return;
+        }
 
         int geladen = 0, ueberspringen = 0;
         foreach (var quellPfad in paths)
@@ -270,11 +276,13 @@ public partial class ExplorerPanel : UserControl
         // The marked file is passed on so its highlight survives the reload.
         OrdnerLaden(_aktuellerPfad, _markierteDatei);
         StatusTextBlock.Text = ueberspringen > 0 ? $"{geladen} kopiert, {ueberspringen} bereits vorhanden" : $"{geladen} {(geladen == 1 ? "Datei" : "Dateien")} kopiert ✓";
+        if (fehler != null) StatusTextBlock.Text += $" · Fehler: {fehler}";
     }
 
-    private static List<string> HoleDateipfadeAusDrop(IDataObject data)
+    private static List<string> HoleDateipfadeAusDrop(IDataObject data, out string? fehler)
     {
         var paths = new List<string>();
+        fehler = null;
 
         // A plain FileDrop wins; descriptor data is only read when no FileDrop is present.
         if (data.GetDataPresent(DataFormats.FileDrop))
@@ -308,10 +316,7 @@ public partial class ExplorerPanel : UserControl
 
                 for (int i = 0; i < namen.Count; i++)
                 {
-                    var contents = data.GetData("FileContents", true);
-                    Stream? stream = null;
-                    if (contents is MemoryStream ms) stream = ms;
-                    else if (data.GetData("FileContents") is Stream s) stream = s;
+                    Stream? stream = HoleDateiInhalt(data, i);
 
                     if (stream != null)
                     {
@@ -331,11 +336,61 @@ public partial class ExplorerPanel : UserControl
                     }
                 }
             }
-            catch { }
+            catch (Exception ex) { fehler = ex.Message; }
         }
 
         return paths;
     }
+
+    /// <summary>
+    /// The content of the virtual file at the given index. WPF's GetData only ever returns the
+    /// first one, so the index is asked of the source's COM data object.
+    /// </summary>
+    private static Stream HoleDateiInhalt(IDataObject data, int index)
+    {
+        var format = new ComTypes.FORMATETC
+        {
+            cfFormat = (short)DataFormats.GetDataFormat("FileContents").Id,
+            dwAspect = ComTypes.DVASPECT.DVASPECT_CONTENT,
+            lindex = index,
+            tymed = ComTypes.TYMED.TYMED_ISTREAM | ComTypes.TYMED.TYMED_HGLOBAL
+        };
+        ((ComTypes.IDataObject)data).GetData(ref format, out var medium);
+        try
+        {
+            byte[] inhalt;
+            if (medium.tymed == ComTypes.TYMED.TYMED_HGLOBAL)
+            {
+                inhalt = new byte[(int)GlobalSize(medium.unionmember)];
+                Marshal.Copy(GlobalLock(medium.unionmember), inhalt, 0, inhalt.Length);
+                GlobalUnlock(medium.unionmember);
+            }
+            else
+            {
+                var stream = (ComTypes.IStream)Marshal.GetObjectForIUnknown(medium.unionmember);
+                stream.Stat(out var info, 1); // STATFLAG_NONAME
+                inhalt = new byte[info.cbSize];
+                stream.Read(inhalt, inhalt.Length, IntPtr.Zero);
+            }
+            return new MemoryStream(inhalt);
+        }
+        finally
+        {
+            ReleaseStgMedium(ref medium);
+        }
+    }
+
+    [DllImport("kernel32.dll")]
+    private static extern IntPtr GlobalLock(IntPtr hMem);
+
+    [DllImport("kernel32.dll")]
+    private static extern bool GlobalUnlock(IntPtr hMem);
+
+    [DllImport("kernel32.dll")]
+    private static extern IntPtr GlobalSize(IntPtr hMem);
+
+    [DllImport("ole32.dll")]
+    private static extern void ReleaseStgMedium(ref ComTypes.STGMEDIUM pmedium);
 
     // ── Kontextmenü / Tastatur ──
 
@@ -396,14 +451,17 @@ public partial class ExplorerPanel : UserControl
 
     private void DateiKopieren_Click(object sender, RoutedEventArgs e)
     {
-        if (_ausgewaehlt == null || _ausgewaehlt.IstOrdner) return;
-        KopiereInZwischenablage(_ausgewaehlt);
+        // The right-clicked row, not the selected one, as for renaming.
+        if ((sender as MenuItem)?.Parent is not ContextMenu { PlacementTarget: Border { DataContext: DateiEintrag eintrag } }) return;
+        if (eintrag.IstOrdner) return;
+        KopiereInZwischenablage(eintrag);
     }
 
     private void DateiLoeschen_Click(object sender, RoutedEventArgs e)
     {
-        if (_ausgewaehlt == null || _ausgewaehlt.IstOrdner) return;
-        LoescheDatei(_ausgewaehlt);
+        if ((sender as MenuItem)?.Parent is not ContextMenu { PlacementTarget: Border { DataContext: DateiEintrag eintrag } }) return;
+        if (eintrag.IstOrdner) return;
+        LoescheDatei(eintrag);
     }
 
     private void ExplorerPanel_KeyDown(object sender, KeyEventArgs e)

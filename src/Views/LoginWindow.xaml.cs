@@ -40,7 +40,10 @@ namespace DokuSuche.Views
             UpdateUI();
 
             // Sprachwechsel-Event abonnieren
-            LanguageManager.LanguageChanged += _ => Dispatcher.Invoke(UpdateUI);
+            Action<string> beiSprachwechsel = _ => Dispatcher.Invoke(UpdateUI);
+            LanguageManager.LanguageChanged += beiSprachwechsel;
+            // The event is static: a closed window stops listening.
+            Closed += (s, e) => LanguageManager.LanguageChanged -= beiSprachwechsel;
 
             // Focus is deferred to Loaded because the text box cannot take focus before the window
             // is shown.

@@ -22,7 +22,10 @@ namespace DokuSuche.Views
             _viewModel.PropertyChanged += ViewModel_PropertyChanged;
 
             UpdateUI();
-            LanguageManager.LanguageChanged += _ => Dispatcher.Invoke(UpdateUI);
+            Action<string> beiSprachwechsel = _ => Dispatcher.Invoke(UpdateUI);
+            LanguageManager.LanguageChanged += beiSprachwechsel;
+            // The event is static: a closed window stops listening.
+            Closed += (s, e) => LanguageManager.LanguageChanged -= beiSprachwechsel;
         }
 
         public bool RegistrierungErfolgreich => _viewModel.RegistrierungErfolgreich;
