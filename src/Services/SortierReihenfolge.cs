@@ -1,6 +1,3 @@
-using DokuSuche.Models;
-using System.Web;
-
 namespace DokuSuche.Services
 {
     /// <summary>
