@@ -1,5 +1,3 @@
-using DokuSuche.Models;
-
 namespace DokuSuche.Models
 {
     public class SuchErgebnis
