@@ -216,7 +216,7 @@ namespace DokuSuche.Services
                         // Rows with no cells are skipped and do not count as the header row.
                         if (zellen.Count == 0) continue;
 
-                        sb.Append(ersteZeile ? "<tr>" : "<tr>");
+                        sb.Append("<tr>");
 
                         // Zellen in Spalteneihen aufteilen (A=1, B=2, ...)
                         var maxSpalte = zellen
