@@ -10,7 +10,7 @@ using DokuSuche.Models;
 
 namespace DokuSuche.Services
 {
-    // Scani de directori și creează/actualizează intrările în baza de date
+    // Durchsucht Verzeichnisse und legt die Einträge in der Datenbank an bzw. aktualisiert sie
     public class DateiScannerService
     {
         private readonly DatenbankService _db;
