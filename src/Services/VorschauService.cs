@@ -467,7 +467,7 @@ namespace DokuSuche.Services
                 return sharedStrings[idx];
             }
 
-            return wert ?? string.Empty;
+            return wert;
         }
 
         /// <summary>
